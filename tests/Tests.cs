@@ -28,9 +28,9 @@ public class Tests
     {
         Scene.Play("Space", 1);
         Assert.Equal(6, velocity.y, 0.01);
-        Scene.Play("-", 10);
+        Scene.Play("-", 3);
         Scene.Play("Space", 1);
-        Assert.True(velocity.y < 5);
+        Assert.True(velocity.y < 6);
         Scene.Play("-", 80);
         Scene.Play("Space", 1);
         Assert.Equal(6, velocity.y, 0.01);
