@@ -64,7 +64,7 @@ public class Spell : MonoBehaviour
                 // One second lets the impact particles play before removal.
                 Destroy(gameObject, 1);
 
-                break;
+                yield break;
             }
 
             velocity.y -= gravity * Time.deltaTime;
@@ -75,6 +75,8 @@ public class Spell : MonoBehaviour
 
             yield return null;
         }
+
+        Destroy(gameObject);
 
         yield return null;
     }

@@ -75,8 +75,10 @@ public class Tests
         Scene.Play("-", 30);
         Assert.Equal(-3.5, spell.transform.position.x, 0.01);
         Assert.True(Scene.Impact(spell));
-        Scene.Play("-", 60);
+        Scene.Play("D", 60);
         Assert.Empty(Scene.Spells());
+        Scene.Play("Mouse0", 1);
+        Scene.Play("-", 250);
         Scene.Play("Space", 10);
         Scene.Play("Mouse0", 1);
         Assert.Empty(Scene.Spells());
